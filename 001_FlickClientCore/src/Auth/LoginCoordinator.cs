@@ -50,7 +50,7 @@ public sealed class LoginCoordinator(CredentialStore store)
         // from an earlier start then fails the state check.
         File.WriteAllBytes(PendingPath, pending);
         var challenge = Base64Url(SHA256.HashData(Encoding.UTF8.GetBytes(request.Verifier)));
-        var url = $"{FlickConstants.BaseUrl(tenant)}/login?desktop=1&logintype=flickclient"
+        var url = $"{new Uri(FlickConstants.BaseUrl(tenant), "/login")}?desktop=1&logintype=flickclient"
             + $"&code_challenge={challenge}&state={request.State}";
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         return Task.CompletedTask;

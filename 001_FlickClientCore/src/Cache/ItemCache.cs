@@ -718,7 +718,7 @@ public class ItemCache : IDisposable
         r.IsDBNull(3) ? null : r.GetString(3),  // logoDownloadUrl
         r.GetInt64(4),            // storageUsedBytes
         r.GetInt64(5),            // storageQuotaBytes
-        ownerId: null, ownerEmail: null, ownerName: null);
+        OwnerId: null, OwnerEmail: null, OwnerName: null);
 
     /// <summary>
     /// Ordinals 0 to 6 follow the column order of every folder SELECT. Only parentId may be NULL;
@@ -751,9 +751,9 @@ public class ItemCache : IDisposable
         r.GetString(9),   // uploadedById
         r.GetString(10),  // createdAt
         r.GetString(11),  // updatedAt
-        viewCount: 1,
-        lastViewedAt: null,
-        sha256Checksum: null);
+        ViewCount: 1,
+        LastViewedAt: null,
+        Sha256Checksum: null);
 
     /// <summary>
     /// Releases the database manager this cache created. The cache owns it, so it should be

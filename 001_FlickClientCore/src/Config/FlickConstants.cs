@@ -57,7 +57,13 @@ public static class FlickConstants
 
     /// <summary>
     /// Validates again here, so raw user input can be passed in; an invalid name throws
-    /// ArgumentException before any Uri is built.
+    /// ArgumentException before any Uri is built. When FLICK_BASE_URL is set, the checked tenant
+    /// is served from that address instead, such as the service stand-in on this machine.
     /// </summary>
-    public static Uri BaseUrl(string tenant) => new($"https://{ValidateTenant(tenant)}.vendor.example");
+    public static Uri BaseUrl(string tenant)
+    {
+        tenant = ValidateTenant(tenant);
+        var overridden = Environment.GetEnvironmentVariable("FLICK_BASE_URL");
+        return string.IsNullOrEmpty(overridden) ? new($"https://{tenant}.vendor.example") : new(overridden);
+    }
 }

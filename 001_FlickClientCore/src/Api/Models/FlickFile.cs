@@ -28,4 +28,7 @@ public record FlickFile(
     [property: JsonPropertyName("updatedAt")] string UpdatedAt = "",
     [property: JsonPropertyName("contentVersion")] int ContentVersion = 1,
     [property: JsonPropertyName("thumbnailUrl")] string? ThumbnailUrl = null,
-    [property: JsonPropertyName("s3KeyThumbnail")] string? ThumbnailKey = null);
+    [property: JsonPropertyName("s3KeyThumbnail")] string? ThumbnailKey = null,
+    [property: JsonPropertyName("viewCount")] int ViewCount = 0,
+    [property: JsonPropertyName("lastViewedAt")] string? LastViewedAt = null,
+    [property: JsonPropertyName("sha256Checksum")] string? Sha256Checksum = null);
