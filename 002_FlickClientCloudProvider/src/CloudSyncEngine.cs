@@ -59,7 +59,7 @@ public class CloudSyncEngine : IDisposable
     /// Connect to the sync root and register callbacks.
     /// Must be called once before creating any placeholders.
     /// </summary>
-    public void Connect()
+    public unsafe void Connect()
     {
         // A second call does nothing, so callbacks are registered at most once per connection;
         // after Dispose clears _connected, Connect registers again.

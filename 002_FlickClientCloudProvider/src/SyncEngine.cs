@@ -1258,7 +1258,7 @@ public sealed class SyncEngine : IDisposable
     /// Raising the stop counter before cancelling keeps the queue loop from starting another row
     /// while this waits for the gate.
     /// </summary>
-    public async Task StopTransfersAsync(string relative, bool folder)
+    public async Task StopTransfersAsync(string relative, bool folder = false)
     {
         Interlocked.Increment(ref _queueStopRequests);
         _uploadCts?.Cancel();

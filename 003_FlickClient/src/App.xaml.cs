@@ -159,6 +159,7 @@ public partial class App : System.Windows.Application
         _tray.MouseClick += (_, args) => { if (args.Button == MouseButtons.Left) ShowDashboard(); };
         var menu = new ContextMenuStrip();
         menu.Items.Add("Open Flick", null, (_, _) => ShowDashboard());
+        menu.Items.Add("Workspaces", null, (_, _) => new TrayFlyout().Show());
         menu.Items.Add("Check for updates…", null, async (_, _) => await DesktopUpdater.Shared.CheckAsync(true, null));
         menu.Items.Add("Quit Flick", null, (_, _) => Shutdown());
         _tray.ContextMenuStrip = menu;
@@ -343,8 +344,8 @@ public partial class App : System.Windows.Application
             StorageUsedBytes = 8_589_934_592L,
             StorageQuotaBytes = 1_099_511_627_776L,
         });
-        var root = new DashboardWindow(demo: true);
-        var panel = (System.Windows.Controls.Grid)root.Content;
+        var root = new DashboardWindow(preview: true);
+        var panel = (System.Windows.Controls.Panel)root.Content;
         panel.Background = root.Background;
         // Because the window is never shown, layout has to be forced by hand before rendering or
         // the bitmap would be empty.

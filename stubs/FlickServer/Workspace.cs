@@ -256,7 +256,7 @@ public sealed class Workspace
         Group(body.GroupId);
         Parent(body.GroupId, body.FolderId);
         var id = Id();
-        var file = new FlickFile(id, body.FileName, body.MimeType, body.SizeBytes, Kind(body.MimeType), "ready",
+        var file = new FlickFile(id, body.FileName, body.MimeType, body.SizeBytes, Kind(body.MimeType), "READY",
             FolderId: body.FolderId, GroupId: body.GroupId, UploadedById: _user.Id);
         var ticket = _tickets[id] = new Ticket(id, id, 1, body.SizeBytes, body.MimeType, multipart ? Id() : null, file);
         _requests["upload:" + body.ClientRequestId] = id;

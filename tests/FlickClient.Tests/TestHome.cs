@@ -16,7 +16,8 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Directory.CreateDirectory(Root);
+        Directory.CreateDirectory(Path.Combine(Root, ".config"));
+        Directory.CreateDirectory(Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));

@@ -157,8 +157,8 @@ public partial class DashboardWindow : Window
         var transferring = Engine?.IsTransferring == true || (Engine?.Snapshot.Uploads.Any(u => !u.Cancelled && (u.Status == "Queued" || u.Status == "Uploading")) ?? false);
         var status = WorkspaceSyncStatus.Describe(syncStatus, Engine?.Paused ?? false, transferring, engineError);
         StatusLabel.Text = status.Text;
-        StatusLabel.SetResourceReference(TextBlock.ForegroundProperty, status.State switch { WorkspaceSyncState.Synced => "SuccessBrush", WorkspaceSyncState.Paused => "PausedBrush", WorkspaceSyncState.NeedsAttention => "ErrorBrush", _ => "UploadBrush" });
-        StatusIcon.Data = Geometry.Parse(status.State switch { WorkspaceSyncState.Synced => "M2,8 L6,12 L14,3", WorkspaceSyncState.Paused => "M5,1 L11,1 L15,5 L15,11 L11,15 L5,15 L1,11 L1,5 Z M5,8 L11,8", WorkspaceSyncState.NeedsAttention => "M8,1 L15,14 L1,14 Z M8,5 L8,9 M8,11 L8,11.2", _ => "M3,1 L13,1 M3,15 L13,15 M4,1 L4,5 L8,8 L12,5 L12,1 M4,15 L4,11 L8,8 L12,11 L12,15" });
+        StatusLabel.SetResourceReference(TextBlock.ForegroundProperty, status.State switch { WorkspaceSyncState.Current => "SuccessBrush", WorkspaceSyncState.Paused => "PausedBrush", WorkspaceSyncState.Problem => "ErrorBrush", _ => "UploadBrush" });
+        StatusIcon.Data = Geometry.Parse(status.State switch { WorkspaceSyncState.Current => "M2,8 L6,12 L14,3", WorkspaceSyncState.Paused => "M5,1 L11,1 L15,5 L15,11 L11,15 L5,15 L1,11 L1,5 Z M5,8 L11,8", WorkspaceSyncState.Problem => "M8,1 L15,14 L1,14 Z M8,5 L8,9 M8,11 L8,11.2", _ => "M3,1 L13,1 M3,15 L13,15 M4,1 L4,5 L8,8 L12,5 L12,1 M4,15 L4,11 L8,8 L12,11 L12,15" });
         // The notice is shown for this sign-in status or for any engine error; the sign-in text
         // takes precedence over the error text.
         var authenticationProblem = syncStatus == "Sign-in needed";
@@ -335,7 +335,7 @@ public partial class DashboardWindow : Window
         var engine = Engine; var tenant = Workspace!.Tenant; _storageBusy = true; FreeSpaceButton.IsEnabled = false; SpaceResult.Text = "Freeing local space…";
         // The result text is shown only if the same workspace is still selected when the engine
         // finishes.
-        try { var result = await engine.FreeLocalSpaceAsync(); if (Workspace?.Tenant == tenant) SpaceResult.Text = $"Freed {result.Freed:N0} files · kept {result.Held:N0} pinned or unsynced" + (result.Skipped > 0 ? $" · {result.Skipped:N0} busy or unavailable" : ""); }
+        try { var result = await engine.FreeLocalSpaceAsync(); if (Workspace?.Tenant == tenant) SpaceResult.Text = $"Freed {result.Freed:N0} files · kept {result.Local:N0} pinned or unsynced" + (result.Skipped > 0 ? $" · {result.Skipped:N0} busy or unavailable" : ""); }
         catch (Exception exception) { SpaceResult.Text = exception.Message; }
         finally { _storageBusy = false; _lastStorage = DateTime.MinValue; Refresh(); }
     }

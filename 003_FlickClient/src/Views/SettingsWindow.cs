@@ -71,7 +71,7 @@ public sealed class SettingsWindow : Window
             // Disabled for the duration so repeated clicks cannot start overlapping checks, and
             // finally re-enables it even if the check throws.
             update.IsEnabled = false;
-            try   { await DesktopUpdater.Shared.CheckAsync(explicitCheck: true, owner: this); }
+            try   { await DesktopUpdater.Shared.CheckAsync(manual: true, owner: this); }
             finally { update.IsEnabled = true; }
         };
         panel.Children.Add(update);
