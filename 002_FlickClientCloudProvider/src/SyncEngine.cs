@@ -799,6 +799,8 @@ public sealed class SyncEngine : IDisposable
                     // for them at their new paths.
                     if (tracked.IsFolder) foreach (var child in _state.Items.Where(i => i.RelativePath.StartsWith(previous + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                         child.RelativePath = $"{tracked.RelativePath}{child.RelativePath[previous.Length..]}";
+                    // The new paths are tracked, so the new-item pass below does not upload them again.
+                    discovered.UnionWith(_state.Items.Select(i => i.RelativePath));
                     ActivityLog?.Log("moved", Path.GetFileName(moveTarget), tracked.IsFolder ? "folder" : "file", null, _tenant);
                     // Forces a remote refresh next pass to confirm the new server state.
                     _lastRemote = DateTime.MinValue; Save();
@@ -875,6 +877,8 @@ public sealed class SyncEngine : IDisposable
                 // New files carry no ID, so QueueUpload records no replacement target.
                 if (AvailableForSync(path)) QueueUpload(new TrackedItem { RelativePath = relative, GroupId = group, ParentId = parent, MimeType = Mime(path) }, path, replace: false);
             }
+            // Not settled yet: scan again on the next tick, since no further change event may come.
+            else Interlocked.Exchange(ref _scanNeeded, 1);
         }
     }
 
@@ -1155,8 +1159,8 @@ public sealed class SyncEngine : IDisposable
                         || p.StartsWith(selectedRelative + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
                     continue;
                 }
-                // A folder cannot be imported into its own subtree, which would recurse forever.
-                if (Directory.Exists(source) && Path.GetFullPath(destination).StartsWith(fullSource.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                // A folder cannot be imported into itself or its own subtree, which would recurse forever.
+                if (Directory.Exists(source) && (Path.GetFullPath(destination) + Path.DirectorySeparatorChar).StartsWith(fullSource.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("Choose a destination outside the folder you are importing.");
                 // Name clashes get a counter, so "report.pdf" becomes "report (2).pdf", then
                 // "report (3).pdf".

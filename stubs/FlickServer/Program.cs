@@ -4,6 +4,9 @@
  * memory by Workspace. Its /login page stands in for the browser sign-in and signs the user in at
  * once. Start arguments: --urls <address> --workspace <name> [--group <name>]... and optionally
  * --token-lifetime <seconds> (30 days when absent). Tests call FlickServerApp.Build in-process.
+ * Two calls beyond API.md let a signed-in device end access as the service would: DELETE
+ * /api/sessions signs every device out (each token is refused from then on), and DELETE
+ * /api/groups/{id}/membership takes the user out of that group.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -64,6 +67,8 @@ public static class FlickServerApp
         // Workspace and sync
         app.MapGet("/api/company", () => Json(ws.Company));
         app.MapGet("/api/groups", () => Json(ws.Groups));
+        app.MapDelete("/api/groups/{id}/membership", (string id) => Json(() => ws.Leave(id)));
+        app.MapDelete("/api/sessions", () => Json(ws.SignOutEverywhere));
         app.MapGet("/api/sync", (string? groupId, string? cursor) => Json(() => ws.Sync(groupId, cursor)));
 
         // Folders and files

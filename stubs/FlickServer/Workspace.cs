@@ -92,6 +92,14 @@ public sealed class Workspace
             throw new Fail(401, "Sign in again.");
     }
 
+    /// <summary>Every device is signed out: no access or refresh token works any more.</summary>
+    public object SignOutEverywhere()
+    {
+        _tokens.Clear();
+        _refreshTokens.Clear();
+        return new { };
+    }
+
     private RefreshTokenResponse Issue()
     {
         var (token, refresh, expires) = (Random(), Random(), DateTime.UtcNow + _tokenLifetime);
@@ -109,6 +117,13 @@ public sealed class Workspace
     {
         StorageUsedBytes = _files.Values.Where(f => f.GroupId == g.Id).Sum(f => f.SizeBytes),
     }).ToList();
+
+    /// <summary>The user leaves the group: it is no longer listed, and calls naming it are refused.</summary>
+    public object Leave(string groupId)
+    {
+        _groups.Remove(Group(groupId));
+        return new { };
+    }
 
     public DeltaSyncResponse Sync(string? groupId, string? cursor)
     {

@@ -27,11 +27,15 @@ internal sealed class SyncedWorkspace : IAsyncDisposable
     public string Root => Engine.RootPath;
 
     /// <summary>Starts the stand-in with these groups, signs in and starts the engine.</summary>
-    public static async Task<SyncedWorkspace> StartAsync(params string[] groups)
+    public static Task<SyncedWorkspace> StartAsync(params string[] groups) => StartAsync(null, groups);
+
+    /// <summary>As above; before the engine's first start, prepare gets the workspace and its default root (not yet created).</summary>
+    public static async Task<SyncedWorkspace> StartAsync(Func<SyncedWorkspace, string, Task>? prepare, params string[] groups)
     {
         var service = await FlickService.StartAsync(TestHome.NewTenant(), [.. groups.SelectMany(g => new[] { "--group", g })]);
         var workspace = new SyncedWorkspace(service, await service.SignInAsync(),
             new SyncActivityLog(Path.Combine(TestHome.Root, service.Tenant + "-activity.json")));
+        if (prepare is not null) await prepare(workspace, SyncRootRegistrar.GetSyncRootPath($"Studio ({service.Tenant})"));
         await workspace.StartEngineAsync();
         return workspace;
     }
