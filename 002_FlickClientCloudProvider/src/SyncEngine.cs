@@ -767,8 +767,10 @@ public sealed class SyncEngine : IDisposable
                     if (moveGroup != tracked.GroupId)
                     {
                         // Cross-group renaming must not make the server
-                        // delete from one group and recreate in another.
-                        SetStatus("Needs attention", "Use Move To on Flick to move items between groups."); continue;
+                        // delete from one group and recreate in another. The new path counts as
+                        // known and keeps its warning until the item is moved back.
+                        var movedTo = Path.GetRelativePath(RootPath, moveTarget);
+                        discovered.Add(movedTo); _rootWarnings[movedTo] = "Use Move To on Flick to move items between groups."; continue;
                     }
                     var endpoint = tracked.IsFolder ? $"/api/folders/{tracked.Id}" : $"/api/files/{tracked.Id}";
                     // The name comparison is case-sensitive, so a change of letter case alone is

@@ -192,7 +192,7 @@ public sealed class Workspace
             Log("move", type, id, groupId, new(FromParentId: parent, ToParentId: newParent));
             parent = newParent;
         }
-        if (name == (dir?.Name ?? file!.OriginalName) && parent == (dir?.ParentId ?? file!.FolderId)) return (object?)dir ?? file!;
+        if (name == (folder ? dir!.Name : file!.OriginalName) && parent == (folder ? dir!.ParentId : file!.FolderId)) return (object?)dir ?? file!;
         return folder
             ? _folders[id] = dir! with { Name = name, ParentId = parent, UpdatedAt = Now() }
             : _files[id] = file! with { OriginalName = name, FolderId = parent, UpdatedAt = Now() };

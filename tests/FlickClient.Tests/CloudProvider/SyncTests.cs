@@ -117,6 +117,40 @@ public class SyncTests
         if (to is not null) Assert.Equal(Path.GetFileName(to), (await w.Api.FetchFileAsync(id)).OriginalName);
     }
 
+    [Fact]
+    public async Task LocalMoveOfATopLevelFolderKeepsItsId()
+    {
+        var (w, _, a, b, _, _) = await TwoFoldersAsync();
+        await using var _ = w;
+
+        Directory.Move(w.Full("Media", "A"), w.Full("Media", "B", "A"));
+
+        await WaitUntil(() => w.Engine.Snapshot.Items.FirstOrDefault(i => i.Id == a.Id)?.ParentId == b.Id);
+        Assert.Equal(["B/", "B/A/", "B/A/x.txt"], await ServerPathsAsync(w.Api, await w.GroupIdAsync("Media")));
+    }
+
+    [Fact]
+    public async Task LocalMoveToAnotherGroupIsHeldUntilMovedBack()
+    {
+        await using var w = await StartAsync("Media", "Docs");
+        var (_, path) = await RemoteFileAsync(w, await w.OtherDeviceAsync(), "readme.txt", "hello"u8.ToArray());
+        var (media, docs) = (await w.GroupIdAsync("Media"), await w.GroupIdAsync("Docs"));
+        var moved = w.Full("Docs", "readme.txt");
+        // Settled, so the new-item pass would upload it at once.
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-1));
+
+        File.Move(path, moved);
+
+        await WaitUntil(() => w.Engine.Error == "Use Move To on Flick to move items between groups.");
+        Assert.Equal("Needs attention", w.Engine.Status);
+        Assert.Empty(await ServerPathsAsync(w.Api, docs));
+        File.Move(moved, path);
+        await WaitUntil(() => w.Engine.Status == "Up to date");
+        Assert.Equal(["readme.txt"], await ServerPathsAsync(w.Api, media));
+        Assert.Empty(await ServerPathsAsync(w.Api, docs));
+        Assert.Empty(w.Engine.Snapshot.Uploads);
+    }
+
     [Theory]
     [InlineData("rename", "C/x.txt")] // folder A renamed to C
     [InlineData("move", "B/x.txt")]
