@@ -113,7 +113,8 @@ public sealed class LoginCoordinator(CredentialStore store)
         }
     }
 
-    public void Cancel() { }
+    /// <summary>Removes the pending request, so a link that arrives later is refused.</summary>
+    public void Cancel() => File.Delete(PendingPath);
 
     private sealed record LoginRequest(string Tenant, string Verifier, string State, DateTime CreatedAt);
 }

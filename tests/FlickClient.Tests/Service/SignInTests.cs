@@ -74,6 +74,21 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task SignInLinkAfterCancelIsRefused()
+    {
+        var tenant = TestHome.NewTenant();
+        await using var service = await FlickService.StartAsync(tenant, "--group", "Media");
+        var login = new LoginCoordinator(new CredentialStore());
+        login.OnLoginComplete += _ => Assert.Fail("Signed in.");
+        var link = await FlickService.FollowAsync(await FlickService.OpenedAsync(() => login.StartLoginAsync(tenant)));
+
+        login.Cancel();
+
+        await Assert.ThrowsAnyAsync<IOException>(() => login.HandleCallbackAsync(link));
+        Assert.Null(new CredentialStore().Load(tenant));
+    }
+
+    [Fact]
     public async Task TokenNearExpiryIsRefreshedOnceAndTheOldPairIsRefused()
     {
         var tenant = TestHome.NewTenant();
