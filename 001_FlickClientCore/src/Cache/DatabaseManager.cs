@@ -36,9 +36,14 @@ public class DatabaseManager : IDisposable
 
         _connection = new SqliteConnection(connStr);
         _connection.Open();
-        Execute("PRAGMA journal_mode=WAL");
-        Execute("PRAGMA synchronous=NORMAL");
-        Migrate();
+        // A setup that throws leaves no instance to dispose, so the connection is closed here.
+        try
+        {
+            Execute("PRAGMA journal_mode=WAL");
+            Execute("PRAGMA synchronous=NORMAL");
+            Migrate();
+        }
+        catch { _connection.Dispose(); throw; }
     }
 
     public SqliteConnection Connection => _connection;

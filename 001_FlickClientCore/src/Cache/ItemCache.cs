@@ -514,7 +514,7 @@ public class ItemCache : IDisposable
         {
             var parts = new List<string>();
             // Guards the upward walk. If a parentId chain ever leads back to an id already seen,
-            // Add returns false and the loop stops instead of spinning forever.
+            // Add returns false and the loop stops instead of spinning forever, and no path is given.
             var visited = new HashSet<string>(); // cycle protection
             string? currentId = folderId;
 
@@ -560,8 +560,9 @@ public class ItemCache : IDisposable
                 }
             }
 
-            // Parts is empty only when the loop never ran, which happens when folderId is null.
-            return parts.Count > 0 ? parts : null;
+            // Parts is empty only when the loop never ran, which happens when folderId is null. A
+            // walk stopped by a loop never reached a root, so it has no group name and gives null.
+            return parts.Count > 0 && currentId == null ? parts : null;
         }
         catch (Exception ex)
         {

@@ -94,8 +94,9 @@ public sealed class DesktopUploader
     finally
     {
       heartbeatCts.Cancel();
-      // Only the cancellation from stopping renewal is swallowed.
-      try { await heartbeat; } catch (OperationCanceledException) { }
+      // A failed renewal has already ended the loop; its error is swallowed with the cancellation,
+      // so it neither fails a finished transfer nor hides the transfer's own error.
+      try { await heartbeat; } catch (Exception) { }
     }
   }
 

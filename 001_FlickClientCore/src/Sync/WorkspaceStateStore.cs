@@ -139,7 +139,8 @@ public sealed class WorkspaceStateStore : IDisposable
         // _metadata is non-null here, because a first Save always counts the metadata row and
         // writes it.
         var renderable = JsonSerializer.Deserialize<Metadata>(_metadata!)!.ToState();
-        renderable.Items = [.. _items.Values];
+        // Copies, so an item the caller edits in place still differs from its snapshot.
+        renderable.Items = [.. _items.Values.Select(i => i with { })];
         renderable.Uploads = [.. _uploadCopies.Values];
         renderable.RemoteInventory = _inventoryCopy;
         return renderable;

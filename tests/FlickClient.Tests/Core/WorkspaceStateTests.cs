@@ -45,12 +45,17 @@ public class WorkspaceStateTests
 
             state.Items[0].SizeBytes = 9;
             state.Items.RemoveAt(2);
-            store.Save(state);
+            var returned = store.Save(state);
             Assert.Equal(2, store.LastChangedRows);
+
+            // An item of the returned state, edited in place, is saved again.
+            returned.Items.Single(i => i.Id == "b").SizeBytes = 7;
+            store.Save(returned);
+            Assert.Equal(1, store.LastChangedRows);
         }
         var reloaded = WorkspaceState.Load(path);
         Assert.Equal(["a", "b"], reloaded.Items.Select(i => i.Id).Order());
-        Assert.Equal(9, reloaded.Items.Single(i => i.Id == "a").SizeBytes);
+        Assert.Equal([9L, 7L], reloaded.Items.OrderBy(i => i.Id).Select(i => i.SizeBytes));
 
         // Saving through the state writes the checkpoint that agrees with the rows.
         reloaded.Items.RemoveAll(i => i.Id == "b");
