@@ -285,11 +285,18 @@ public class CloudSyncEngine : IDisposable
                 {
                     // No streaming delegate set: file-based transfer
                     var localFilePath = await _downloadFileAsync(remoteId);
-                    TransferFileData(connectionKey, transferKey, requestKey, localFilePath,
-                        requiredOffset, requiredLength);
-                    // A failure to delete the temporary file is ignored, so a finished transfer is
-                    // never reported as failed because of cleanup.
-                    try { File.Delete(localFilePath); } catch { }
+                    try
+                    {
+                        TransferFileData(connectionKey, transferKey, requestKey, localFilePath,
+                            requiredOffset, requiredLength);
+                    }
+                    finally
+                    {
+                        // The temporary file is deleted whether the transfer succeeds or throws. A
+                        // failure to delete it is ignored, so a finished transfer is never reported
+                        // as failed because of cleanup.
+                        try { File.Delete(localFilePath); } catch { }
+                    }
                 }
             }
             catch (Exception ex)

@@ -210,7 +210,7 @@ public sealed class SyncEngine : IDisposable
         {
             // Uses an existing registered path, otherwise a default root named from the display
             // name and tenant, for example "Team (acme)".
-            _state.RootPath = SyncRootRegistrar.GetRegisteredPath(_tenant) ?? SyncRootRegistrar.GetSyncRootPath(_displayName + " (" + _tenant + ")");
+            _state.RootPath = SyncRootRegistrar.GetRegisteredPath(_registrationId) ?? SyncRootRegistrar.GetSyncRootPath(_displayName + " (" + _tenant + ")");
             Save();
         }
         // A v2 state has no baseline. Existing root files are deliberately
@@ -871,6 +871,9 @@ public sealed class SyncEngine : IDisposable
                 // Added to both maps so files inside this folder, which sort later by length,
                 // resolve it as their parent.
                 localFolders[relative] = tracked; discovered.Add(relative);
+                // The request is done once the folder is tracked, so a folder made at this path
+                // later, after this one is deleted, gets a request ID of its own.
+                _state.FolderRequests.Remove(relative);
                 InvalidateRemoteGroup(group);
                 Save();
             }

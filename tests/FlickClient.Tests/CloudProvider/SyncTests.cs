@@ -85,6 +85,23 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task LocalFolderMadeAgainAfterItsDeleteIsANewFolderOnTheService()
+    {
+        await using var w = await StartAsync("Media");
+        var relative = Path.Combine("Media", "New");
+        Directory.CreateDirectory(w.Full(relative));
+        await WaitUntil(() => w.Engine.Snapshot.Items.Any(i => i.RelativePath == relative));
+        var first = w.Engine.Snapshot.Items.Single(i => i.RelativePath == relative).Id;
+        Directory.Delete(w.Full(relative));
+        await WaitUntil(() => w.Engine.Snapshot.Items.All(i => i.RelativePath != relative));
+
+        Directory.CreateDirectory(w.Full(relative));
+
+        await WaitUntil(() => w.Engine.Snapshot.Items.Any(i => i.RelativePath == relative && i.Id != first));
+        Assert.Equal(["New/"], await ServerPathsAsync(w.Api, await w.GroupIdAsync("Media")));
+    }
+
+    [Fact]
     public async Task LocalEditIsUploadedAsTheNextContentVersion()
     {
         await using var w = await StartAsync("Media");
