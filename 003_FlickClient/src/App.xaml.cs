@@ -118,10 +118,14 @@ public partial class App : System.Windows.Application
             Shutdown();
             return;
         }
-        // The unsuffixed name is the one shared by every user, so holding it as well detects an
-        // older instance that is still running.
-        _legacyMutex = new Mutex(true, "Global\\FlickDesktopClient", out bool legacyCreated);
-        if (!legacyCreated)
+        // The unsuffixed name, shared by every user, is held only by an older instance that is still
+        // running. It is only looked for, never held, so another user's instance of this version
+        // blocks nothing, and another user's older instance, which this user may not open, is not
+        // this user's to quit.
+        bool legacyRunning;
+        try { legacyRunning = Mutex.TryOpenExisting("Global\\FlickDesktopClient", out _legacyMutex); }
+        catch (UnauthorizedAccessException) { legacyRunning = false; }
+        if (legacyRunning)
         {
             System.Windows.MessageBox.Show("An older Flick application is still running. Quit it from its tray menu, then open this version. Your workspace files are kept.", "Quit the older Flick application", MessageBoxButton.OK, MessageBoxImage.Warning);
             Shutdown();

@@ -50,7 +50,9 @@ public sealed class TrayViewModel : System.ComponentModel.INotifyPropertyChanged
             if (Workspaces.Any(w => w.Tenant == tenant)) continue;
             AddWorkspace(tenant);
         }
-        ActivityLog.EntriesChanged += () => Changed?.Invoke();
+        // Removed first, so a second call does not add a second handler.
+        ActivityLog.EntriesChanged -= OnEntriesChanged;
+        ActivityLog.EntriesChanged += OnEntriesChanged;
         // The path lookup appends a backslash to each root, so a root of C:\Flick\Acme matches
         // C:\Flick\Acme\a.png but not C:\Flick\AcmeOld\a.png; a path outside every root gives
         // null.
@@ -62,6 +64,8 @@ public sealed class TrayViewModel : System.ComponentModel.INotifyPropertyChanged
                 : null, App.Log);
         _thumbnails.Start();
     }
+
+    private void OnEntriesChanged() => Changed?.Invoke();
 
     public async void AddWorkspace(string tenant)
     {
@@ -106,6 +110,9 @@ public sealed class TrayViewModel : System.ComponentModel.INotifyPropertyChanged
                 ws.LogoUrl = details.LogoDownloadUrl;
             }
             catch (Exception ex) { App.Log("Workspace details unavailable: " + ex.Message); }
+            // A workspace replaced or removed while it was connecting gets no engine, so one tenant
+            // never has two engines running.
+            if (!Workspaces.Contains(ws)) return;
 
             var engine = new SyncEngine(ws.Tenant, ws.Name, ws.ApiClient, App.Log)
             {
@@ -137,6 +144,8 @@ public sealed class TrayViewModel : System.ComponentModel.INotifyPropertyChanged
         App.CredentialStore.Delete(tenant);
         var ws = Workspaces.FirstOrDefault(w => w.Tenant == tenant);
         if (ws is not null) Workspaces.Remove(ws);
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(HasWorkspaces)));
+        Changed?.Invoke();
     }
 
     public async Task StopAllAsync()

@@ -142,7 +142,7 @@ public partial class DashboardWindow : Window
             StatusLabel.Text = "Add a workspace to get started."; StatusLabel.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
             Notice.Visibility = Visibility.Collapsed;
             StoppedPanel.Visibility = Visibility.Collapsed;
-            _rows.Clear(); _speeds.Clear(); _previousTenant = null; _rowsState = null; _filteredRows.Clear(); PageLabel.Text = "No transfers";
+            _rows.Clear(); _speeds.Clear(); _previousTenant = null; _rowsState = null; _trafficState = null; _filteredRows.Clear(); PageLabel.Text = "No transfers";
             PreviousPage.IsEnabled = NextPage.IsEnabled = false; FreeSpaceButton.IsEnabled = false;
             LocalBytes.Text = "0 B"; CloudBytes.Text = "0 B"; CloudQuota.Text = ""; CloudProgress.Value = 0; TrafficChart.ItemsSource = null; UploadSpeed.Text = DownloadSpeed.Text = "0 B/s"; ActiveCount.Text = "0 queued transfers"; UploadLine.Points.Clear(); DownloadLine.Points.Clear(); FooterText.Text = ""; TrafficTotals.Text = "No workspace connected."; TrafficList.ItemsSource = null; LocalPath.Text = "";
             LocalSummary.Text = "Add a workspace to view local storage.";

@@ -48,8 +48,9 @@ public partial class LoginWindow : Window
         StatusText.Text = "Opening browser for login...";
         StatusText.Foreground = FindResource("TextSecondaryBrush") as System.Windows.Media.Brush;
 
-        // A new coordinator is created on every click, and only the one stored in this field is
-        // cancelled in OnClosed.
+        // A new coordinator is created on every click; the previous one is cancelled first, and the
+        // one stored in this field is cancelled in OnClosed.
+        _loginCoordinator?.Cancel();
         _loginCoordinator = new LoginCoordinator(App.CredentialStore);
         _loginCoordinator.OnLoginComplete += tenant =>
         {
