@@ -299,7 +299,7 @@ public sealed class SyncEngine : IDisposable
                     // shows as synced are gone before they can be flagged as conflicts.
                     ReconcileUnchangedUploads(ct);
                     // Remote state is polled at least every 30 seconds.
-                    if (!_initialised || DateTime.UtcNow - _lastRemote > TimeSpan.FromSeconds(30)) await RefreshRemoteAsync(ct);
+                    if (!_initialised || DateTime.UtcNow - _lastRemote > FlickConstants.SyncPollInterval) await RefreshRemoteAsync(ct);
                     // Exchange reads and clears the flag in one step, so a watcher event arriving
                     // during the scan sets it again for the next pass.
                     if (Interlocked.Exchange(ref _scanNeeded, 0) != 0 || DateTime.UtcNow - _lastScan > TimeSpan.FromMinutes(5))

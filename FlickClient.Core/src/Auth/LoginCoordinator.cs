@@ -63,7 +63,7 @@ public sealed class LoginCoordinator(CredentialStore store)
             var uri = new Uri(callback);
             if (uri.Scheme != "flickclient"
                 || uri.Host != "auth"
-                || uri.AbsolutePath != "/callback")
+                || uri.AbsolutePath != FlickConstants.CallbackPath)
                 throw new InvalidOperationException("Invalid Flick sign-in link.");
 
             var pending = File.ReadAllBytes(PendingPath);

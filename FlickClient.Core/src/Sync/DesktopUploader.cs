@@ -12,6 +12,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using FlickClient.Core.Api;
+using FlickClient.Core.Config;
 namespace FlickClient.Core.Sync;
 
 public sealed class DesktopUploader
@@ -26,8 +27,8 @@ public sealed class DesktopUploader
     // replace what was queued.
     if (source.Length != pending.SizeBytes || File.GetLastWriteTimeUtc(path).Ticks != pending.LastWriteTicks)
       throw new IOException("This file changed after it was queued. Retry to upload the latest copy.");
-    // 100L * 1024 * 1024 is 104857600 bytes; files of at least this size ask for multipart.
-    var multipart = source.Length >= 100L * 1024 * 1024;
+    // Files of at least MultipartThresholdBytes (100 MiB) ask for multipart.
+    var multipart = source.Length >= FlickConstants.MultipartThresholdBytes;
     var endpoint = pending.ReplaceFileId != null ? "/api/files/" + pending.ReplaceFileId + "/content-upload" : multipart ? "/api/files/upload/multipart/start" : "/api/files/upload/presign";
     var body = pending.ReplaceFileId != null
       ? new { action = "start", clientRequestId = pending.Id, mimeType = mime, sizeBytes = source.Length.ToString(), baseVersion = pending.BaseVersion, multipart }
@@ -56,7 +57,7 @@ public sealed class DesktopUploader
       {
         // This is ceiling division, keeping parts at 100 MiB or more and at most 9999 of them; for
         // example, a 10 GiB file gives 103 parts.
-        var partSize = Math.Max(100L * 1024 * 1024, (source.Length + 9998) / 9999);
+        var partSize = Math.Max(FlickConstants.MultipartPartSize, (source.Length + 9998) / 9999);
         for (var number = 1; source.Position < source.Length; number++)
         {
           ct.ThrowIfCancellationRequested();
