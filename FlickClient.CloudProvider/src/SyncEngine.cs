@@ -400,7 +400,7 @@ public sealed class SyncEngine : IDisposable
             var foldersById = response.Folders.ToDictionary(f => f.Id);
             // Every tracked item of this group, files included, keyed by ID; it ends up as the
             // group's new entry list.
-            var localFolders = _state.Items.Where(i => i.GroupId == group.Id).ToDictionary(i => i.Id);
+            var localItems = _state.Items.Where(i => i.GroupId == group.Id).ToDictionary(i => i.Id);
             // Builds a folder's relative path by walking its parents, caching each result in
             // paths; seen records IDs on the current chain to detect cycles. For example folder B
             // under A in group G gives "G\A\B".
@@ -493,7 +493,7 @@ public sealed class SyncEngine : IDisposable
                     _state.IgnoredPaths.Add(old.RelativePath);
                 }
                 // Removing it from this dictionary keeps it out of the group's rebuilt entry list.
-                localFolders.Remove(old.Id);
+                localItems.Remove(old.Id);
                 // Stop all pending work for the removed folder.
                 if (old.IsFolder) StopDestination(old.RelativePath);
                 _state.Items.Remove(old);
@@ -504,7 +504,7 @@ public sealed class SyncEngine : IDisposable
             foreach (var item in incoming.OrderBy(i => i.IsFolder ? 0 : 1).ThenBy(i => i.RelativePath.Length))
             {
                 ct.ThrowIfCancellationRequested();
-                var old = localFolders.GetValueOrDefault(item.Id);
+                var old = localItems.GetValueOrDefault(item.Id);
                 // Set when only the metadata of an unchanged local file was updated.
                 bool materialisedLocally = false;
                 // Any differing field, or a pending rebuild, sends the item through the update
@@ -623,7 +623,7 @@ public sealed class SyncEngine : IDisposable
                     item.LocalIdentity = LocalFiles.Identity(full);
                     // Storing the new item replaces the old entry, carrying the updated path,
                     // version and identity into the rebuilt list.
-                    localFolders[item.Id] = item;
+                    localItems[item.Id] = item;
                     // A path that was ignored earlier is managed again once the cloud item sits
                     // there.
                     _state.IgnoredPaths.Remove(item.RelativePath);
@@ -633,7 +633,7 @@ public sealed class SyncEngine : IDisposable
             // The group's entries are replaced as a whole by the dictionary: unchanged entries,
             // updated ones, and none of those removed above.
             _state.Items.RemoveAll(item => item.GroupId == group.Id);
-            _state.Items.AddRange(localFolders.Values);
+            _state.Items.AddRange(localItems.Values);
         }
 
         // Groups can be renamed on Flick, so remove a former group folder
@@ -695,7 +695,7 @@ public sealed class SyncEngine : IDisposable
         // Rebuilt here so ignore changes made since the last Save apply to this walk.
         _ignoredIndex = _state.IgnoredPaths.ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Each entry may be a file or a folder, as the Directory.Exists checks below show.
-        var localDirectories = FolderSyncStatus.Walk(RootPath, Ignored, ct).ToList();
+        var localPaths = FolderSyncStatus.Walk(RootPath, Ignored, ct).ToList();
         var discovered = _state.Items.Select(i => i.RelativePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A queued item is metadata, not a live cloud file.
         var queuedPaths = _state.Uploads.Where(u => !u.Cancelled).Select(u => u.RelativePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -719,7 +719,7 @@ public sealed class SyncEngine : IDisposable
         }
         // Only entries directly under the root are checked here; group folders are accepted,
         // everything else gets a warning.
-        foreach (var modified in localDirectories.Where(p => string.Equals(Path.GetDirectoryName(p), RootPath, StringComparison.OrdinalIgnoreCase)))
+        foreach (var modified in localPaths.Where(p => string.Equals(Path.GetDirectoryName(p), RootPath, StringComparison.OrdinalIgnoreCase)))
         {
             var name = Path.GetFileName(modified);
             if (Directory.Exists(modified) && _groups.Any(g => WorkspaceState.SafeName(g.Name).Equals(name, StringComparison.OrdinalIgnoreCase)))
@@ -741,7 +741,7 @@ public sealed class SyncEngine : IDisposable
         // A local move keeps the file identity; it is sent as a PATCH of the
         // original ID and must never look like Delete+new Upload.
         var originals = new Dictionary<string, string>();
-        foreach (var item in localDirectories)
+        foreach (var item in localPaths)
         {
             ct.ThrowIfCancellationRequested();
             var id = LocalFiles.Identity(item);
@@ -841,7 +841,7 @@ public sealed class SyncEngine : IDisposable
         }
 
         // New local folders and files, parents first.
-        foreach (var path in localDirectories.OrderBy(p => p.Length))
+        foreach (var path in localPaths.OrderBy(p => p.Length))
         {
             ct.ThrowIfCancellationRequested();
             var relative = Path.GetRelativePath(RootPath, path);

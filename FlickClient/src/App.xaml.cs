@@ -424,8 +424,8 @@ public partial class App : System.Windows.Application
         key.SetValue(string.Empty, "Flick Desktop sign-in");
         // The empty "URL Protocol" value is what marks the key as a URL scheme.
         key.SetValue("URL Protocol", string.Empty);
-        using var command_key = key.CreateSubKey(@"shell\open\command");
-        command_key.SetValue(string.Empty, command);
+        using var commandKey = key.CreateSubKey(@"shell\open\command");
+        commandKey.SetValue(string.Empty, command);
     }
 
     /// <summary>
