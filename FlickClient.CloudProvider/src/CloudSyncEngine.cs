@@ -438,14 +438,13 @@ public class CloudSyncEngine : IDisposable
         var fileLength = fileStream.Length;
 
         // Calculate the range to transfer
-        var offset = requiredOffset;
         // Uses the same range rule as StreamTransferData: a non-positive requiredLength means from
         // the offset to the end of the file.
-        var length = requiredLength > 0 ? Math.Min(requiredLength, fileLength - offset) : fileLength - offset;
+        var length = requiredLength > 0 ? Math.Min(requiredLength, fileLength - requiredOffset) : fileLength - requiredOffset;
 
         // Unlike the network stream, the local file can seek straight to the offset instead of
         // reading past the earlier bytes.
-        fileStream.Position = offset;
+        fileStream.Position = requiredOffset;
 
         // Transfer in chunks
         var chunkSize = 4 * 1024 * 1024; // 4 MB chunks
@@ -458,7 +457,7 @@ public class CloudSyncEngine : IDisposable
             var bytesRead = fileStream.Read(buffer, 0, toRead);
             if (bytesRead == 0) break;
 
-            TransferChunk(connectionKey, transferKey, requestKey, buffer, bytesRead, offset + transferred);
+            TransferChunk(connectionKey, transferKey, requestKey, buffer, bytesRead, requiredOffset + transferred);
 
             transferred += bytesRead;
 

@@ -1522,9 +1522,8 @@ public sealed class SyncEngine : IDisposable
     /// </summary>
     private async Task<string> DownloadFileAsync(string identity)
     {
-        (Stream content, _) = await DownloadStreamAsync(identity);
+        await using var stream = (await DownloadStreamAsync(identity)).Stream;
         var temp = Path.Combine(Path.GetTempPath(), "flick-" + Guid.NewGuid().ToString("N"));
-        await using var stream = content;
         await using var file = File.Create(temp);
         await stream.CopyToAsync(file);
         return temp;
